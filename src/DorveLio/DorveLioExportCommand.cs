@@ -67,7 +67,7 @@ namespace DorveLio
       };
       string filePath = "";
 
-      if (exportDialog.ShowSaveDialog())
+      if (ShowSaveDialogHelper(exportDialog))
       {
         filePath = exportDialog.FileName;
         if (!filePath.EndsWith(".bip"))

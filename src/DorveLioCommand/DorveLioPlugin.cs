@@ -7,7 +7,6 @@ using Rhino.DocObjects;
 using Rhino.UI;
 using Rhino.Geometry;
 using Rhino.PlugIns;
-using Rhino.Collections;
 
 
 namespace DorveLioCommand
