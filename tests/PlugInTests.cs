@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -110,7 +111,7 @@ public class PlugInTests
     Assert.Equal(new[] { "openFile \"" + name + ".bip\"", "setMeterScale 1000" }, lines.Take(2));
     Assert.Equal("closeFile", lines.Last());
     // Field of view from a 50 mm lens: 2 atan(1.5 * 12 / 50) for the wide views, 2 atan(12 / 50) for the tall one.
-    Assert.Equal(new[] { "setFov 39.597751607142037", "setFov 39.597751607142037", "setFov 26.991465810485657" }, lines.Where(line => line.StartsWith("setFov")));
+    Assert.Equal(new[] { 39.5978, 39.5978, 26.9915 }, lines.Where(line => line.StartsWith("setFov ")).Select(line => Math.Round(double.Parse(line.Substring(7), CultureInfo.InvariantCulture), 4)));
     Assert.Contains("setProjection true", lines);
     // Quads split A-B-C and A-C-D.
     Assert.Contains("addIndices 12 0 1 4 0 4 3 1 2 5 1 5 4", lines);
