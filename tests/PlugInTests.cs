@@ -47,11 +47,11 @@ public class PlugInTests
   static string Printed(Action action)
   {
     TextWriter console = Console.Out;
-    StringWriter printed = new StringWriter();
-    Console.SetOut(printed);
+    StringWriter output = new StringWriter();
+    Console.SetOut(output);
     try { action(); }
     finally { Console.SetOut(console); }
-    return printed.ToString();
+    return output.ToString();
   }
 
   static string[] Export()
