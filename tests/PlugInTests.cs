@@ -306,5 +306,10 @@ public class PlugInTests
     otherFile.material.SetTexture(new Texture { FileName = "b.png" }, TextureType.Bitmap);
     Assert.True(committed.isUpdated(otherFile));
     Assert.True(committed.isUpdated(make()));
+    // A snapshot without a material differs from one with it, and two without are alike.
+    ObjectData bare = new ObjectData { name = "a", serialNumber = 1 };
+    Assert.True(new ObjectData(bare).isUpdated(make()));
+    Assert.True(committed.isUpdated(bare));
+    Assert.False(new ObjectData(bare).isUpdated(bare));
   }
 }

@@ -57,14 +57,14 @@ namespace DorveLioCommand
       bool updated = false;
       if (name != newObjectData.name) updated = true;
       if (serialNumber != newObjectData.serialNumber) updated = true;
-      if (material.DiffuseColor != newObjectData.material.DiffuseColor) updated = true;
-      if (material.SpecularColor != newObjectData.material.SpecularColor) updated = true;
-      if (material.Name != newObjectData.material.Name) updated = true;
+      if (material?.DiffuseColor != newObjectData.material?.DiffuseColor) updated = true;
+      if (material?.SpecularColor != newObjectData.material?.SpecularColor) updated = true;
+      if (material?.Name != newObjectData.material?.Name) updated = true;
       if (visible != newObjectData.visible) updated = true;
       // A bitmap texture on only one side counts as a change. With both present, only FileName is
       // compared. With neither present, nothing changes.
-      if (newObjectData.material.GetTexture(TextureType.Bitmap) != null) {
-        if(material.GetTexture(TextureType.Bitmap) != null) {
+      if (newObjectData.material?.GetTexture(TextureType.Bitmap) != null) {
+        if(material?.GetTexture(TextureType.Bitmap) != null) {
           if(newObjectData.material.GetTexture(TextureType.Bitmap).FileName != 
             material.GetTexture(TextureType.Bitmap).FileName) {
             updated = true;
@@ -75,11 +75,11 @@ namespace DorveLioCommand
         }
       }
       else {
-        if(material.GetTexture(TextureType.Bitmap) != null)
+        if(material?.GetTexture(TextureType.Bitmap) != null)
           updated = true;
       }
 
-      if (material.Reflectivity != newObjectData.material.Reflectivity) updated = true;
+      if (material?.Reflectivity != newObjectData.material?.Reflectivity) updated = true;
 
       return updated;
     }
