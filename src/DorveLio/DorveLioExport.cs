@@ -115,7 +115,7 @@ namespace DorveLio
             {
                 PhysicallyBasedMaterial pbMaterial = material.PhysicallyBased;
 
-                UnsafeNativeMethods.setDiffuse((float)pbMaterial.BaseColor.R, (float)pbMaterial.BaseColor.G, (float)pbMaterial.BaseColor.B);
+                UnsafeNativeMethods.setDiffuse(pbMaterial.BaseColor.R, pbMaterial.BaseColor.G, pbMaterial.BaseColor.B);
                 UnsafeNativeMethods.setSpecular((float)pbMaterial.Specular);
                 UnsafeNativeMethods.setRoughness((float)pbMaterial.Roughness);
                 UnsafeNativeMethods.setMetallic((float)pbMaterial.Metallic);
@@ -143,7 +143,7 @@ namespace DorveLio
                     {
                         // Emission materials send their emission colour as the diffuse colour,
                         // overriding the base colour set above.
-                        UnsafeNativeMethods.setDiffuse((float)pbMaterial.Emission.R, (float)pbMaterial.Emission.G, (float)pbMaterial.Emission.B);
+                        UnsafeNativeMethods.setDiffuse(pbMaterial.Emission.R, pbMaterial.Emission.G, pbMaterial.Emission.B);
                         UnsafeNativeMethods.setMaterialType(3);
                     }
                     else if (typeName == "Paint")
@@ -600,7 +600,7 @@ namespace DorveLio
                         {
                             UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(groupFullName));
                             
-                            UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(updated));
+                            UnsafeNativeMethods.setFlags(GetObjectGroupFlags(updated));
                             if (updated)
                             {
                                 outputBrepObject(brepObject, layer, objectName);
@@ -618,7 +618,7 @@ namespace DorveLio
                         {
                             UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(groupFullName));
                             
-                            UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(updated));
+                            UnsafeNativeMethods.setFlags(GetObjectGroupFlags(updated));
                             if (updated)
                             {
                                 outputExtrusion(extObj, layer, objectName);
@@ -635,7 +635,7 @@ namespace DorveLio
                         {
                             UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(groupFullName));
 
-                            UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(updated));
+                            UnsafeNativeMethods.setFlags(GetObjectGroupFlags(updated));
                             if (updated)
                             {
                                 if (DorveLioPlugin.Instance.instanceMap.ContainsKey(mObj.Id))
@@ -676,7 +676,7 @@ namespace DorveLio
                         {
                             UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(groupFullName));
 
-                            UnsafeNativeMethods.setFlags((int)GetObjectGroupFlags(updated));
+                            UnsafeNativeMethods.setFlags(GetObjectGroupFlags(updated));
                             if (updated)
                             {
                                 if (DorveLioPlugin.Instance.instanceMap.ContainsKey(sObj.Id))
@@ -744,7 +744,7 @@ namespace DorveLio
             {
                 UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(layer.Name));
 
-                UnsafeNativeMethods.setFlags((int)(GroupFlags.luxGROUP_IS_LAYER + GroupFlags.luxOBJECT_GROUP_VISIBLE));
+                UnsafeNativeMethods.setFlags(GroupFlags.luxGROUP_IS_LAYER + GroupFlags.luxOBJECT_GROUP_VISIBLE);
 
                 // Objects are output before child layers, and each child inherits this layer's
                 // updated state, so a change in a parent rebuilds everything beneath it.
@@ -867,7 +867,7 @@ namespace DorveLio
 
             UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name));
 
-            UnsafeNativeMethods.setFlags((int)GroupFlags.luxOBJECT_GROUP_VISIBLE);
+            UnsafeNativeMethods.setFlags(GroupFlags.luxOBJECT_GROUP_VISIBLE);
 
 
             List<Layer> rootLayers = new List<Layer>();
