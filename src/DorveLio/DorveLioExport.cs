@@ -36,8 +36,7 @@ namespace DorveLio
                 false == objMaterial.IsDefaultMaterial &&
                 Guid.Empty != objMaterial.Id)
             {
-                material = objMaterial;
-                return material;
+                return objMaterial;
             }
 
             if (false == fromLayer)
@@ -50,8 +49,7 @@ namespace DorveLio
                     objRM.SimulateMaterial(ref newMaterial, RenderTexture.TextureGeneration.Disallow);
                     if (newMaterial != null && newMaterial.Id != Guid.Empty)
                     {
-                        material = newMaterial;
-                        return material;
+                        return newMaterial;
                     }
                 }
             }
@@ -67,8 +65,7 @@ namespace DorveLio
                     layerRM.SimulateMaterial(ref newMaterial, RenderTexture.TextureGeneration.Disallow);
                     if (newMaterial != null)
                     {
-                        material = newMaterial;
-                        return material;
+                        return newMaterial;
                     }
                 }
             }
@@ -96,8 +93,7 @@ namespace DorveLio
                 material.SpecularColor = Color.FromArgb(255, 255, 255);
                 material.Reflectivity = 1.0;
                 material.Shine = 255;
-                String layerName = layer.Name;
-                material.Name = String.Format("{0}:{1}:{2}:{3}", layerName, material.DiffuseColor.R, material.DiffuseColor.G, material.DiffuseColor.B);
+                material.Name = String.Format("{0}:{1}:{2}:{3}", layer.Name, material.DiffuseColor.R, material.DiffuseColor.G, material.DiffuseColor.B);
                 return material;
             }
             return material;
@@ -176,8 +172,6 @@ namespace DorveLio
                 // find the full path
                 string fullPath = null;
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(diffTexture.FileName, true, out fullPath);
-
-                Rhino.Geometry.Transform T = diffTexture.UvwTransform;
 
                 if (fullPath != null && fullPath.Length > 0)
                 {
@@ -568,8 +562,7 @@ namespace DorveLio
                 if (objData.isUpdated(newData)) updated = true;
             }
 
-            ObjectType objType = obj.ObjectType;
-            switch (objType)
+            switch (obj.ObjectType)
             {
                 case ObjectType.InstanceReference:
                     {
@@ -758,7 +751,7 @@ namespace DorveLio
                 Layer[] childLayers = layer.GetChildren();
                 if (childLayers != null)
                 {
-                    foreach (Layer childLayer in layer.GetChildren())
+                    foreach (Layer childLayer in childLayers)
                     {
                         outputLayer(childLayer, updated);
                     }

@@ -30,11 +30,9 @@ namespace DorveLio
         // Rhino 6 uses ShowSaveDialog
         method = type.GetMethod("ShowSaveDialog");
       }
-      bool bReturn = (bool)method.Invoke(dlg,
+      return (bool)method.Invoke(dlg,
       BindingFlags.InvokeMethod | BindingFlags.Public,
       null, null, null);
-
-      return bReturn;
     }
 
     public override string EnglishName
