@@ -785,14 +785,14 @@ namespace DorveLio
                 // height, giving 2 * atan(12 / lens) in degrees. For wide frames the width is
                 // multiplied in, so a 50 mm lens at aspect 1.5 gives 2 * atan(18 / 50), about 39.6
                 // degrees.
-                double a = vp.FrustumAspect;
-                if (a < 1.0)
+                double aspect = vp.FrustumAspect;
+                if (aspect < 1.0)
                 {
                     fov = Math.Atan(12.0 / vp.Camera35mmLensLength) / (float)Math.PI * 360.0;
                 }
                 else
                 {
-                    fov = Math.Atan(a * 12.0 / vp.Camera35mmLensLength) / (float)Math.PI * 360.0;
+                    fov = Math.Atan(aspect * 12.0 / vp.Camera35mmLensLength) / (float)Math.PI * 360.0;
                 }
                 
 
@@ -820,14 +820,14 @@ namespace DorveLio
                 Vector3d cu = vp.CameraUp;
                 double fov = 0;
  
-                double a = vp.FrustumAspect;
-                if (a < 1.0)
+                double aspect = vp.FrustumAspect;
+                if (aspect < 1.0)
                 {
                     fov = Math.Atan(12.0 / vp.Camera35mmLensLength) / (float)Math.PI * 360.0;
                 }
                 else
                 {
-                    fov = Math.Atan(a * 12.0 / vp.Camera35mmLensLength) / (float)Math.PI * 360.0;
+                    fov = Math.Atan(aspect * 12.0 / vp.Camera35mmLensLength) / (float)Math.PI * 360.0;
                 }
                 
 
